@@ -34,7 +34,7 @@ namespace IXVEVO.ClientManagement
             {
                 Options.MaximizeMyBatteryHealth,
                 new Dictionary<ClientManagement.CM_Name, ClientManagement.CM_Value>() {
-                    { ClientManagement.CM_Name.BatteryHealthManager, ClientManagement.CM_Value.MaximizeMyBatteryDuration }
+                    { ClientManagement.CM_Name.BatteryHealthManager, ClientManagement.CM_Value.MaximizeMyBatteryHealth }
                 }
             },
             {

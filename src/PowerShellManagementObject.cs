@@ -68,8 +68,9 @@ namespace IXVEVO.ClientManagement
             Trace("Information", string.Format("{0} ----------- New run ------------", DateTime.Now.ToString()));
 
             iss = InitialSessionState.CreateDefault();
-            // Unrestricted applies only to this session state.
-            iss.ExecutionPolicy = ExecutionPolicy.Unrestricted;
+            // Unrestricted applies only to this session state. Only Windows takes a policy; elsewhere
+            // scripts run unrestricted anyway.
+            if (OperatingSystem.IsWindows()) iss.ExecutionPolicy = ExecutionPolicy.Unrestricted;
 
             powerShell = PowerShell.Create(iss);
             // do step when an element is added to the Debug stream
