@@ -1,5 +1,6 @@
 # Stand-in for the vendor's firmware module: the BIOS updates are the Updates of the stand-in BIOS
-# file (see IXVEVO.ClientManagement.psm1, whose Read-StandInBios and Write-StandInBios it uses).
+# file (see IXVEVO.ClientManagement.psm1, whose Read-StandInBios, Find-StandInSetting and
+# Write-StandInBios it uses).
 
 function Get-HPBIOSUpdates
 {
@@ -7,7 +8,7 @@ function Get-HPBIOSUpdates
     param([switch] $Check, [switch] $Flash, [string] $BitLocker, [switch] $Yes)
     $bios = Read-StandInBios
     $newest = $bios.Updates | Sort-Object { [version]$_.Ver } -Descending | Select-Object -First 1
-    $setting = $bios.Settings | Where-Object { $_.Name -eq 'System BIOS Version' } | Select-Object -First 1
+    $setting = Find-StandInSetting $bios 'System BIOS Version'
     if ($Check)
     {
         # True when the BIOS is not older than the newest update.
