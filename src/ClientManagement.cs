@@ -148,17 +148,17 @@ namespace IXVEVO.ClientManagement
 
         public void FlashLatest()
         {
-            // Suspends BitLocker and skips the confirmation prompt.
-            var psCommand = "Get-hpbiosupdates -flash -bitlocker suspend -yes -verbose";
+            // Suspends BitLocker and skips the confirmation prompt. An error stops the flash and is
+            // thrown, as RunPowerShellCommand would turn it into empty output.
+            var psCommand = "try { Get-hpbiosupdates -flash -bitlocker suspend -yes -verbose -ErrorAction Stop } catch { throw }";
             try
             {
                 RunPowerShellCommand(psCommand);
             }
-            catch
+            catch (Exception e)
             {
-                // Exceptions are swallowed, so this method returns normally whether or not the
-                // flash ran.
-                return;
+                // Rethrown so that the caller reports the failure and does not restart.
+                throw new Exception(string.Format("Get-hpbiosupdates -flash failed with error: {0}", e.Message));
             }
         }
         public bool GetHPBIOSSetupPasswordIsSet()

@@ -52,6 +52,7 @@ namespace IXVEVO.ClientManagement
             {
                 loader.Dispose();
             }
+            proc.Dispose();
         }
 
         private class _DllLoader : IDisposable
@@ -94,6 +95,8 @@ namespace IXVEVO.ClientManagement
                     }
                     catch
                     {
+                        // A partly written DLL is removed, so that the constructor sees no file.
+                        File.Delete(dllPath);
                         return;
                     }
                 }

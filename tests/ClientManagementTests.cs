@@ -112,7 +112,7 @@ namespace IXVEVO.ClientManagement.Tests
         }
 
         [Fact]
-        public void FlashLatest_NoRestartWhenToldNot_NoFlashWhenCannotUpdate()
+        public void FlashLatest_NoRestartWhenToldNotOrFlashFails_NoFlashWhenCannotUpdate()
         {
             WriteBios();
             var updater = BiosFirmwareUpdater.Get();
@@ -123,6 +123,14 @@ namespace IXVEVO.ClientManagement.Tests
             WriteBios(b => b["SetupPasswordIsSet"] = true);
             BiosFirmwareUpdater.FlashLatest(BiosFirmwareUpdater.Get());
             Assert.Equal("S70 Ver. 01.07.00 12/14/2020", BiosValue("System BIOS Version"));
+
+            // The BIOS cannot be read when flashing: the failure is reported.
+            WriteBios();
+            updater = BiosFirmwareUpdater.Get();
+            File.Delete(biosFile);
+            BiosFirmwareUpdater.FlashLatest(updater);
+            Assert.False(updater.CanUpdate);
+            Assert.StartsWith("Get-hpbiosupdates -flash failed with error:", updater.Reason);
             Assert.Empty(Restarts(1000));
         }
 
