@@ -53,15 +53,14 @@ namespace IXVEVO.ClientManagement
         {
             using (ClientManagement client = new ClientManagement())
             {
-                List<CM_BiosSetting> candidates = new List<CM_BiosSetting>();
-                var iStuff = new List<ClientManagement.CM_Name>() {
+                var batterySettings = new List<ClientManagement.CM_Name>() {
                     ClientManagement.CM_Name.AdaptiveBatteryOptimizer,
                     ClientManagement.CM_Name.BatteryCareFunction,
                     ClientManagement.CM_Name.BatteryHealthManager
                 };
                 // Only these three settings are fetched. SetSetting looks names up in this list,
                 // so a mapped name not listed here fails with "Did not find".
-                candidates = client.GetHPBIOSSettingsList(iStuff);
+                var candidates = client.GetHPBIOSSettingsList(batterySettings);
                 foreach (var kv in biosOptions[option])
                 {
                     client.SetSetting(candidates, kv);
