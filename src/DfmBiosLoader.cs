@@ -67,13 +67,13 @@ namespace IXVEVO.ClientManagement
             /// </summary>
             private void CopyDllToDisk(string dllPath, string dllName)
             {
-                var iFile = GetType().Assembly.GetManifestResourceNames().Where(n => n.EndsWith(dllName)).FirstOrDefault();
-                if (string.IsNullOrEmpty(iFile))
+                var resourceName = GetType().Assembly.GetManifestResourceNames().Where(n => n.EndsWith(dllName)).FirstOrDefault();
+                if (string.IsNullOrEmpty(resourceName))
                 {
                     return;
                 }
 
-                using (Stream stream = GetType().Assembly.GetManifestResourceStream(iFile))
+                using (Stream stream = GetType().Assembly.GetManifestResourceStream(resourceName))
                 {
                     try
                     {
@@ -83,7 +83,7 @@ namespace IXVEVO.ClientManagement
 
                             while (true)
                             {
-                                int read = stream.Read(buffer, 0, 4096);
+                                int read = stream.Read(buffer, 0, buffer.Length);
 
                                 if (read <= 0)
                                 {
