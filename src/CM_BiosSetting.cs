@@ -62,7 +62,6 @@ namespace IXVEVO.ClientManagement
 
         public static IEnumerable<CM_BiosSetting> Map(string cmResult)
         {
-            var builder = new List<CM_BiosSetting>();
             JsonSerializerSettings jsonSettings = new JsonSerializerSettings()
             {
                 NullValueHandling = NullValueHandling.Ignore,

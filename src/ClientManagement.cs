@@ -103,8 +103,7 @@ namespace IXVEVO.ClientManagement
         /// </summary>
         public List<CM_BiosSetting> GetHPBIOSSettingsList(List<CM_Name> settingsSet = null)
         {
-            var result = CM_BiosSetting.Map(RunPowerShellCommand("Get-HPBIOSSettingsList -format json -verbose"));
-            var allSettings = result.ToList<CM_BiosSetting>();
+            var allSettings = CM_BiosSetting.Map(RunPowerShellCommand("Get-HPBIOSSettingsList -format json -verbose")).ToList();
             if (settingsSet == null)
             {
                 return allSettings;
@@ -137,7 +136,7 @@ namespace IXVEVO.ClientManagement
 
         public bool NeedBiosUpdate(out CM_BiosVersion latestBiosVersion)
         {
-            var versions = GetHPBIOSUpdates().ToList<CM_BiosVersion>();
+            var versions = GetHPBIOSUpdates().ToList();
             // Max uses CM_BiosVersion's own comparison. An empty list gives null here.
             latestBiosVersion = versions.Max();
             // The -Check output is negated, so a result of True means no update is needed. On
